@@ -1049,7 +1049,8 @@ namespace Kingdee.BOS.FileServer.Web
 					throw new Exception(string.Format(ResManager.LoadKDString("请先在文件服务器上创建目录{0},并授予该目录用户NetWork Service读写权限。", "0022867030028368", SubSystemType.BOS), swfDirPath));
 				}
 			}
-			string targetPath = Path.Combine(swfDirPath, kFile.ID + ".swf");
+			string targetPath = Path.Combine(swfDirPath, kFile.ID, kFile.ID + ".swf");
+			CreatDirectory(Path.GetDirectoryName(targetPath));
 			File.Copy(sourcePath, targetPath, true);
 			return GetSWFRelativePath(kFile.ID);
 		}
