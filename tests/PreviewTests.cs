@@ -59,6 +59,9 @@ namespace Kingdee.BOS.FileServer.Web.Tests
 			Assert.True(_service.Delete(fileId, _dbId).Success);
 			Assert.False(File.Exists(remade.ThumbnailLocation));
 			Assert.Null(KDFileService.GetNailFileInfoById(TestDataCenter.Ctx, remadeId));
+			string unreadableId = _service.UploadImage("bad.png", null, _dbId, true, "50*50", TestDataCenter.Content("not a picture")).FileId;
+			Assert.Empty(TestDataCenter.WaitConverted(unreadableId).ThumbnailId);
+			Assert.Equal("not a picture", TestDataCenter.Text(_service.GetFileByPart(unreadableId, _dbId, 0, "1")));
 		}
 
 		[Fact]
