@@ -10,15 +10,12 @@ namespace Kingdee.BOS
 
 	public class KDException : Exception
 	{
-		public string Code { get; private set; }
-
 		public KDException(string code, string message) : this(code, message, null)
 		{
 		}
 
 		public KDException(string code, string message, Exception inner) : base(message, inner)
 		{
-			Code = code;
 		}
 	}
 }
