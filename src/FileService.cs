@@ -353,6 +353,10 @@ namespace Kingdee.BOS.FileServer.Web
 				else
 				{
 					filePath = string.Format("{0}\\{1}{2}", directory, oldFileId, suffix);
+					if (!IsPathInDirectory(filePath, directory))
+					{
+						throw new KDException("FileService.GetSaveFilePath", ResManager.LoadKDString("文件信息不正确。", "0022867030027316", SubSystemType.BOS));
+					}
 					int index = 0;
 					while (File.Exists(filePath))
 					{
@@ -601,6 +605,11 @@ namespace Kingdee.BOS.FileServer.Web
 			{
 				Context ctx = ContextFactory.GetContext(dbId);
 				KDFile kFile = new KDFile { Location = location, swflocation = swflocation, swfDirPath = KDFileService.GetFileServerDirInfo(dbId) };
+				if ((!string.IsNullOrEmpty(location) && !IsPathInDirectory(location, kFile.swfDirPath))
+					|| (CheckSwfLocationValid(kFile) && !IsPathInDirectory(CombineSwfPath(kFile.swfDirPath, swflocation), Path.Combine(kFile.swfDirPath, "TempSWF"))))
+				{
+					return new DeleteResult { Message = ResManager.LoadKDString("文件信息不正确。", "0022867030027316", SubSystemType.BOS) };
+				}
 				return DeletePhysicalFile(kFile, ctx);
 			}
 			catch (Exception ex)
@@ -1204,6 +1213,12 @@ namespace Kingdee.BOS.FileServer.Web
 				&& !StringUtils.EqualsIgnoreCase(swflocation, "convertError")
 				&& !StringUtils.EqualsIgnoreCase(swflocation, "Converting")
 				&& !StringUtils.EqualsIgnoreCase(swflocation, "NotConvert");
+		}
+
+		private bool IsPathInDirectory(string path, string directory)
+		{
+			string fullDirectory = Path.GetFullPath(directory.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+			return Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar).StartsWith(fullDirectory, StringComparison.OrdinalIgnoreCase);
 		}
 
 		private bool CheckPreviewLocationValid(KDFile kFile)

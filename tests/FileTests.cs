@@ -67,6 +67,12 @@ namespace Kingdee.BOS.FileServer.Web.Tests
 			Assert.Equal(string.Format("TempSWF/{0}/", stored.FileId), swf.Location);
 			string swfDir = Path.Combine(_store, "TempSWF", stored.FileId);
 			Assert.True(File.Exists(Path.Combine(swfDir, stored.FileId + ".swf")));
+			string outside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "outside.pdf");
+			File.WriteAllText(outside, "x");
+			Assert.False(_service.UploadOnly(_dbId, null, "../../../outside", "c.pdf", true, false, TestDataCenter.Content("pdf")).Success);
+			Assert.False(_service.DeleteOnly(_dbId, outside, "TempSWF/").Success);
+			Assert.True(File.Exists(outside));
+			Assert.True(File.Exists(Path.Combine(swfDir, stored.FileId + ".swf")));
 			Assert.True(_service.DeleteOnly(_dbId, stored.Location, swf.Location).Success);
 			Assert.False(File.Exists(stored.Location));
 			Assert.False(Directory.Exists(swfDir));
