@@ -266,7 +266,7 @@ namespace Kingdee.BOS.FileServer.Web
 			try
 			{
 				FileUploadResult result = CreateUploadFile(filename, fileId, dbId, last, stream, fileserverId, true, "100*100", 0);
-				if (((FileServiceResult)result).Success)
+				if (result.Success)
 				{
 					result.Url = GetSWFRelativePath(Path.GetFileNameWithoutExtension(filename));
 				}
@@ -284,7 +284,7 @@ namespace Kingdee.BOS.FileServer.Web
 			try
 			{
 				FileUploadResult result = CreateUploadFile(filename, fileId, dbId, last, stream, fileserverId, true, "100*100", 1);
-				if (((FileServiceResult)result).Success)
+				if (result.Success)
 				{
 					result.Url = GetPdfRelativePath(filename);
 				}
@@ -724,8 +724,7 @@ namespace Kingdee.BOS.FileServer.Web
 				NailFileInfo nailInfo = KDFileService.GetNailFileInfoById(ctx, kFile.ThumbnailId);
 				if (nailInfo != null && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(nailInfo.ThumbnailLocation) && File.Exists(nailInfo.ThumbnailLocation))
 				{
-					location = nailInfo.ThumbnailLocation;
-					return location;
+					return nailInfo.ThumbnailLocation;
 				}
 			}
 			DocumentType documentType = DocumentConvertHelper.GetDocumentType(kFile.suffix);
@@ -764,7 +763,7 @@ namespace Kingdee.BOS.FileServer.Web
 					}
 				}
 				FileDownloadResult result = GetFileCommon(fileId, kFile, startIndex, swfPath);
-				((FileUploadResult)result).FileName = fileId + ".swf";
+				result.FileName = fileId + ".swf";
 				return result;
 			}
 			catch (Exception ex)
@@ -785,7 +784,7 @@ namespace Kingdee.BOS.FileServer.Web
 					return new FileDownloadResult { FileId = fileId, Success = false, IsLast = true, Message = string.Format(ResManager.LoadKDString("预览失败，路径为“{0}”的预览文件不存在", "0022867030033046", SubSystemType.BOS), previewPath) };
 				}
 				FileDownloadResult result = GetFileCommon(fileId, kFile, startIndex, previewPath);
-				((FileUploadResult)result).FileName = fileId + DocumentTypeHelper.GetPreviewFileExtension(kFile.suffix);
+				result.FileName = fileId + DocumentTypeHelper.GetPreviewFileExtension(kFile.suffix);
 				return result;
 			}
 			catch (Exception ex)
@@ -805,7 +804,7 @@ namespace Kingdee.BOS.FileServer.Web
 					KDFile removed;
 					_dctDownLoadKdFiles.TryRemove(fileId, out removed);
 				}
-				((FileServiceResult)result).Message = ResManager.LoadKDString("文件已被移动或删除", "0022867030027315", SubSystemType.BOS);
+				result.Message = ResManager.LoadKDString("文件已被移动或删除", "0022867030027315", SubSystemType.BOS);
 				return result;
 			}
 			FileInfo fileInfo = new FileInfo(location);
@@ -820,8 +819,8 @@ namespace Kingdee.BOS.FileServer.Web
 			}
 			result.StartIndex = startIndex + partSize;
 			result.FilePart = buffer.ToBase64();
-			((FileUploadResult)result).FileSize = fileLength;
-			((FileServiceResult)result).Success = true;
+			result.FileSize = fileLength;
+			result.Success = true;
 			result.IsLast = readLength < partSize;
 			if (result.IsLast)
 			{
@@ -947,9 +946,9 @@ namespace Kingdee.BOS.FileServer.Web
 						mapInfo.IsFinished = true;
 						if (!asyRes.Success && asyRes.Exception != null)
 						{
-							((FileServiceResult)mapInfo).Success = false;
+							mapInfo.Success = false;
 							string message = string.Format(ResManager.LoadKDString("{0} DbId：{1} 附件映射发生未知异常，错误提示信息：{2}", "0022867030032665", SubSystemType.BOS), DateTime.Now, ctx.DBId, asyRes.Exception.ToString());
-							((FileServiceResult)mapInfo).Message = message;
+							mapInfo.Message = message;
 							mapInfo.AddLogMessage(message);
 							KDFileLogService.Log(ctx.DBId, "OnlineFileMapping Error.", asyRes.Exception);
 						}
