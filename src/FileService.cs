@@ -21,9 +21,9 @@ using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.FileServer.Web
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
+	[ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
 	[AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class FileService : IFileServiceJSON
+	public class FileService : IFileServiceJSON
 	{
 		private static ConcurrentDictionary<string, KDFile> _dctKdFiles = new ConcurrentDictionary<string, KDFile>(StringComparer.InvariantCultureIgnoreCase);
 
@@ -1230,5 +1230,5 @@ namespace Kingdee.BOS.FileServer.Web
 				&& !StringUtils.EqualsIgnoreCase(previewFilePath, "Converting")
 				&& !StringUtils.EqualsIgnoreCase(previewFilePath, "NotConvert");
 		}
-    }
+	}
 }
