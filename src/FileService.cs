@@ -509,7 +509,7 @@ namespace Kingdee.BOS.FileServer.Web
 			{
 				return;
 			}
-			string nailPath = GetNailRelativePath(serverDir, file);
+			string nailPath = GetNailFilePath(serverDir, file);
 			int width = 0, height = 0;
 			ResizePicture.Convert(file.Location, nailPath, ref nailsize, ref width, ref height);
 			if (!File.Exists(nailPath))
@@ -733,7 +733,7 @@ namespace Kingdee.BOS.FileServer.Web
 				return location;
 			}
 			string sourcePath = kFile.Location;
-			string nailPath = GetNailRelativePath(kFile.ThumbNailPath, kFile);
+			string nailPath = GetNailFilePath(kFile.ThumbNailPath, kFile);
 			int width = 0, height = 0;
 			string nailsize = string.Empty;
 			ResizePicture.Convert(sourcePath, nailPath, ref nailsize, ref width, ref height);
@@ -1180,9 +1180,9 @@ namespace Kingdee.BOS.FileServer.Web
 			return localFilePath.Replace("\\", "/");
 		}
 
-		private string GetNailRelativePath(string serverpath, KDFile file)
+		private string GetNailFilePath(string serverDir, KDFile file)
 		{
-			string nailDirectory = Path.Combine(serverpath, "ThumbNail");
+			string nailDirectory = Path.Combine(serverDir, "ThumbNail");
 			if (!Directory.Exists(nailDirectory))
 			{
 				try
@@ -1191,7 +1191,7 @@ namespace Kingdee.BOS.FileServer.Web
 				}
 				catch (Exception ex)
 				{
-					throw new KDException("FileService.GetNailRelativePath", string.Format(ResManager.LoadKDString("文件服务器下创建路径为“{0}”的目录失败，请确保目录路径的合法性，可先手动在文件服务器下创建该目录，同时为该目录赋予 Network Service 用户的读写权限。", "0022867000007543", SubSystemType.BOS), nailDirectory), ex);
+					throw new KDException("FileService.GetNailFilePath", string.Format(ResManager.LoadKDString("文件服务器下创建路径为“{0}”的目录失败，请确保目录路径的合法性，可先手动在文件服务器下创建该目录，同时为该目录赋予 Network Service 用户的读写权限。", "0022867000007543", SubSystemType.BOS), nailDirectory), ex);
 				}
 			}
 			string extension = Path.GetExtension(file.Name);
